@@ -1,8 +1,6 @@
-using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using GoemonDecompressPlus;
 using Xunit;
 
 namespace GoemonDecompressPlus.Tests
